@@ -1,0 +1,13 @@
+namespace BluetoothConnect
+{
+    /// <summary>
+    /// Bluetoothデバイスの種類
+    /// </summary>
+    public enum BluetoothDeviceType
+    {
+        /// <summary>
+        /// 不明
+        /// </summary>
+        Unknown
+    }
+}
