@@ -17,10 +17,7 @@ namespace System.Management
     {
         public ManagementScope(string path)
         {
-            Path = path;
         }
-
-        public string Path { get; }
 
         public ConnectionOptions Options { get; } = new();
 
@@ -36,10 +33,7 @@ namespace System.Management
     {
         public WqlEventQuery(string queryString)
         {
-            QueryString = queryString;
         }
-
-        public string QueryString { get; }
     }
 
     public class ManagementBaseObject
@@ -82,13 +76,13 @@ namespace System.Management
         public void Start()
         {
             var path = DeviceFile.FilePath;
-            var folder = string.IsNullOrEmpty(path) ? null : System.IO.Path.GetDirectoryName(System.IO.Path.GetFullPath(path));
+            var folder = string.IsNullOrEmpty(path) ? null : Path.GetDirectoryName(Path.GetFullPath(path));
             if (folder is null || !Directory.Exists(folder))
             {
                 return;
             }
 
-            _fileWatcher = new FileSystemWatcher(folder, System.IO.Path.GetFileName(path));
+            _fileWatcher = new FileSystemWatcher(folder, Path.GetFileName(path));
             _fileWatcher.Changed += OnFileChanged;
             _fileWatcher.Created += OnFileChanged;
             _fileWatcher.Deleted += OnFileChanged;

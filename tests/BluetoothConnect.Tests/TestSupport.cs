@@ -113,11 +113,6 @@ internal static class TestSupport
         return (T)instance.GetType().GetField(name, BindingFlags.Instance | BindingFlags.NonPublic)!.GetValue(instance)!;
     }
 
-    public static object? Call(object instance, string name, params object?[] arguments)
-    {
-        return instance.GetType().GetMethod(name, BindingFlags.Instance | BindingFlags.NonPublic)!.Invoke(instance, arguments);
-    }
-
     public static object Device(string address, string name, bool paired = true, bool connected = false, bool lowEnergy = false, int? battery = null)
     {
         return new { Address = address, Name = name, Paired = paired, Connected = connected, LowEnergy = lowEnergy, BatteryLevel = battery };
