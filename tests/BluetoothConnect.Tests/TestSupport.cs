@@ -91,7 +91,7 @@ internal static class TestSupport
     }
 
     /// <summary>
-    /// Waits out the monitor's quiet window after its start.
+    /// Pumps the thread's messages for the given time.
     /// </summary>
     public static void Pump(double seconds)
     {
