@@ -558,11 +558,14 @@ public class BluetoothDeviceMonitor : IDisposable
                 convertedDevice.BatteryLevel = cachedInfo.BatteryLevel;
             }
 
+            // The last connection time is carried over the same way instead of being reset.
+            convertedDevice.LastConnectedTime ??= cachedInfo?.LastConnectedTime;
+
             var wasConnected = cachedInfo != null && cachedInfo.IsConnected;
             var isNewDevice = cachedInfo is null;
             if (!convertedDevice.LastConnectedTime.HasValue)
             {
-                convertedDevice.LastConnectedTime = DateTime.Now;
+                convertedDevice.LastConnectedTime = BluetoothDeviceInfo.GetJapanNow();
                 LogDebug($"デバイス検出時に接続実績を初期化(Fallback): {convertedDevice.DeviceName} (isInitial={isNewDevice})");
             }
             _deviceCache.AddOrUpdateDevice(convertedDevice);
@@ -897,9 +900,12 @@ public class BluetoothDeviceMonitor : IDisposable
             // A property that once threw is skipped from then on. The set is static, so this
             // applies to every instance for the life of the process. Timeouts do not add to the
             // set.
-            if (_invalidBatteryProperties.Contains(propertyName))
+            lock (_invalidBatteryProperties)
             {
-                continue;
+                if (_invalidBatteryProperties.Contains(propertyName))
+                {
+                    continue;
+                }
             }
 
             try
@@ -939,7 +945,10 @@ public class BluetoothDeviceMonitor : IDisposable
             catch (Exception ex)
             {
                 LogDebug($"OSバッテリープロパティ取得失敗 Device={deviceInfo.DeviceName} Property={propertyName} Error={ex.Message}");
-                _invalidBatteryProperties.Add(propertyName);
+                lock (_invalidBatteryProperties)
+                {
+                    _invalidBatteryProperties.Add(propertyName);
+                }
             }
         }
 
@@ -1089,7 +1098,7 @@ public class BluetoothDeviceMonitor : IDisposable
                     _batteryFetchInProgress.Remove(deviceInfo.DeviceId);
                 }
             }
-        }, cancellationToken);
+        });
     }
 
     private async Task<bool> FetchBatteryLevelWithTimeoutAsync(BluetoothDeviceInfo deviceInfo, CancellationToken cancellationToken)
@@ -1121,6 +1130,7 @@ public class BluetoothDeviceMonitor : IDisposable
         CancellationToken cancellationToken)
     {
         BluetoothLEDevice? bleDevice = null;
+        GattDeviceServicesResult? serviceResult = null;
 
         try
         {
@@ -1149,7 +1159,7 @@ public class BluetoothDeviceMonitor : IDisposable
             }
 
             // Battery Serviceを検索
-            var serviceResult = await bleDevice.GetGattServicesForUuidAsync(
+            serviceResult = await bleDevice.GetGattServicesForUuidAsync(
                 GattServiceUuids.Battery,
                 BluetoothCacheMode.Uncached)
                 .AsTask(cancellationToken);
@@ -1214,8 +1224,8 @@ public class BluetoothDeviceMonitor : IDisposable
                 }
                 finally
                 {
-                    // Each service is disposed as the loop leaves it, including on the early
-                    // return.
+                    // Each service is disposed as the loop leaves it. Those the loop never
+                    // reached are disposed in the outer finally.
                     service.Dispose();
                 }
             }
@@ -1232,7 +1242,16 @@ public class BluetoothDeviceMonitor : IDisposable
         }
         finally
         {
-            // The device handle is released on every path, including success and cancellation.
+            // The services and the device handle are released on every path, including success
+            // and cancellation.
+            if (serviceResult is not null)
+            {
+                foreach (var service in serviceResult.Services)
+                {
+                    service.Dispose();
+                }
+            }
+
             if (bleDevice is not null)
             {
                 LogDebug("BluetoothLEDevice破棄 Device=" + deviceInfo.DeviceName);

@@ -432,7 +432,9 @@ namespace BluetoothConnect
                 }
             }
 
-            _aboutForm = new About(this);
+            // Closing a modal window does not dispose it, so it is disposed when this handler ends.
+            using var aboutForm = new About(this);
+            _aboutForm = aboutForm;
             _aboutForm.FormClosed += (s, args) =>
             {
                 // Only the form currently referenced clears the field, so a stale form closing
