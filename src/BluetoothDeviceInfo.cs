@@ -29,9 +29,8 @@ namespace BluetoothConnect
 
         public static DateTime GetJapanNow()
         {
-            DateTime utcNow = DateTime.UtcNow;
             // For example, 00:30 UTC becomes 09:30 (UTC+9).
-            DateTime japanTime = TimeZoneInfo.ConvertTimeFromUtc(utcNow, _japanTimeZone);
+            DateTime japanTime = TimeZoneInfo.ConvertTimeFromUtc(DateTime.UtcNow, _japanTimeZone);
             // DateTimeKindをUnspecifiedに設定して、タイムゾーン変換を避ける
             return DateTime.SpecifyKind(japanTime, DateTimeKind.Unspecified);
         }

@@ -916,12 +916,10 @@ public class BluetoothDeviceMonitor : IDisposable
                 // therefore bounded by that outer limit.
                 timeoutCancellation.CancelAfter(_batteryQueryTimeout);
 
-                var createTask = DeviceInformation.CreateFromIdAsync(
+                var info = await DeviceInformation.CreateFromIdAsync(
                     deviceInfo.DeviceInformationId,
                     new[] { propertyName },
                     DeviceInformationKind.AssociationEndpoint).AsTask(timeoutCancellation.Token);
-
-                var info = await createTask;
                 var battery = GetBatteryLevelFromProperties(info.Properties, propertyName);
                 if (battery.HasValue)
                 {
@@ -982,8 +980,7 @@ public class BluetoothDeviceMonitor : IDisposable
     {
         try
         {
-            var ulongValue = address.ToUInt64();
-            return ulongValue;
+            return address.ToUInt64();
         }
         catch (Exception ex)
         {
