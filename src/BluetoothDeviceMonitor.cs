@@ -1,8 +1,6 @@
 using System.Diagnostics;
 using System.Management;
 using InTheHand.Net.Sockets;
-using InTheHand.Net;
-using System.Security.Cryptography;
 using Windows.Devices.Bluetooth;
 using Windows.Devices.Bluetooth.GenericAttributeProfile;
 using Windows.Devices.Enumeration;

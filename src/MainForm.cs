@@ -1,9 +1,7 @@
 using System.Drawing;
 using System.Reflection;
-using System.Drawing.Drawing2D;
 using System.Runtime.InteropServices;
 using System.Text.RegularExpressions;
-using System.Text;
 
 namespace BluetoothConnect
 {
