@@ -1035,7 +1035,7 @@ public class BluetoothDeviceMonitor : IDisposable
             return;
         }
 
-        // A known level is reused unless forceRefresh is set. Both callers shown pass true.
+        // A known level is reused unless forceRefresh is set. Both callers pass true.
         if (!forceRefresh && deviceInfo.BatteryLevel.HasValue)
         {
             LogDebug($"バッテリー非同期取得スキップ: 既に値あり Device={deviceInfo.DeviceName} Level={deviceInfo.BatteryLevel.Value}%");
